@@ -50,10 +50,37 @@ namespace CaldeRa.Tests
             return done();
         }
 
+        // Clicks OK on the message box that the action shows, as a user does; returns its text.
+        internal static string ClickOkOn(Action action)
+        {
+            string said = null;
+            Timer timer = new Timer();
+            timer.Interval = 100;
+            timer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms)
+                {
+                    if (box.GetType().Name == "MessageBoxForm")
+                    {
+                        timer.Stop();
+                        said = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                        ((Button)box.Controls[0]).PerformClick();
+                        return;
+                    }
+                }
+            };
+            timer.Start();
+            action();
+            timer.Dispose();
+            return said;
+        }
+
         internal Form1 Start()
         {
             this.form = new Form1();
             this.form.Show();
+            Timer timer2 = (Timer)Get(this.form, "timer2");
+            PumpUntil(() => timer2.Interval == 3000, 5000);
             return this.form;
         }
 
@@ -61,8 +88,7 @@ namespace CaldeRa.Tests
         public void StartFadesInAndWritesDefaults()
         {
             Form1 form = this.Start();
-            Timer timer2 = (Timer)Get(form, "timer2");
-            Assert.IsTrue(PumpUntil(() => timer2.Interval == 3000, 5000));
+            Assert.AreEqual(3000, ((Timer)Get(form, "timer2")).Interval);
             Assert.AreEqual(1.0, form.Opacity);
             Assert.IsTrue(form.Visible);
             Assert.AreEqual("PELROREN V1.4", form.Text);
