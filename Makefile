@@ -5,6 +5,8 @@ PTYSHIM = $(CURDIR)/stubs/zendatix115/libptyshim.so
 build:
 	xbuild /nologo /verbosity:minimal tests/CaldeRa.Tests/CaldeRa.Tests.csproj
 	gcc -shared -fPIC -o $(PTYSHIM) stubs/zendatix115/ptyshim.c -ldl
+	gcc -shared -fPIC -o $(dir $(APP))libuser32.so stubs/user32/user32.c
+	cp $(dir $(APP))libuser32.so $(dir $(TESTS))
 
 test: build
 	MONO_REGISTRY_PATH=$$(mktemp -d) xvfb-run -a env LD_PRELOAD=$(PTYSHIM) nunit-console -nologo -noresult -noshadow $(TESTS)

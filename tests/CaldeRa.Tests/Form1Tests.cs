@@ -107,5 +107,57 @@ namespace CaldeRa.Tests
             this.volume.Mute = true;
             Assert.IsTrue(((CheckBox)Get(form, "Volum_Mute")).Checked);
         }
+
+        [Test]
+        public void OptionsAreStoredAndRestoredAtTheNextStart()
+        {
+            Form1 form = this.Start();
+            ((CheckBox)Get(form, "AutoRun")).Checked = true;
+            ((CheckBox)Get(form, "AutoOpenCOM")).Checked = true;
+            ((CheckBox)Get(form, "LED_EN")).Checked = false;
+            ((RadioButton)Get(form, "MuteMOD2")).Checked = true;
+            ((NumericUpDown)Get(form, "Value_Step")).Value = 5;
+            ((DomainUpDown)Get(form, "TargetDevAddr")).SelectedItem = "A";
+            ((CheckBox)Get(form, "AutoHide")).Checked = true;
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(TreePath, true);
+            RegistryKey run = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            Assert.AreEqual(new object[] { "True", "True", "False", "1", "5", "A", "True" }, new object[] { key.GetValue("AutoRun"), key.GetValue("AutoOpenCOM"), key.GetValue("LED"), key.GetValue("MuteMOD"), key.GetValue("Step"), key.GetValue("TargetDevAddr"), key.GetValue("AutoHide") });
+            Assert.AreEqual(Application.ExecutablePath, run.GetValue("CaldeRa"));
+            ((CheckBox)Get(form, "AutoOpenCOM")).Checked = false;
+            this.TearDown();
+
+            form = this.Start();
+            Assert.IsTrue(PumpUntil(() => !form.Visible, 2000));
+            Assert.IsTrue(((CheckBox)Get(form, "AutoRun")).Checked);
+            Assert.IsFalse(((CheckBox)Get(form, "LED_EN")).Checked);
+            Assert.IsTrue(((RadioButton)Get(form, "MuteMOD2")).Checked);
+            Assert.AreEqual(5, ((NumericUpDown)Get(form, "Value_Step")).Value);
+            Assert.AreEqual(10, Get(form, "ZENDATIX115_DevAddr"));
+            ((CheckBox)Get(form, "AutoRun")).Checked = false;
+            Assert.IsNull(run.GetValue("CaldeRa"));
+            key.SetValue("Step", "12");
+            this.TearDown();
+
+            form = this.Start();
+            Assert.AreEqual(1, ((NumericUpDown)Get(form, "Value_Step")).Value);
+        }
+
+        [Test]
+        public void TrayShowsAndHidesTheWindowAndClosingHidesIt()
+        {
+            Form1 form = this.Start();
+            ToolStripMenuItem showMain = (ToolStripMenuItem)Get(form, "ShowMain");
+            showMain.PerformClick();
+            Assert.IsFalse(form.Visible);
+            Assert.AreEqual("(&S)显示窗口", showMain.Text);
+            NotifyIcon icon = (NotifyIcon)Get(form, "notifyIcon1");
+            typeof(NotifyIcon).GetMethod("OnMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(icon, new object[] { new MouseEventArgs(MouseButtons.Left, 2, 0, 0, 0) });
+            Assert.IsTrue(form.Visible);
+            Assert.AreEqual("(&H)隐藏窗口", showMain.Text);
+            form.Close();
+            Assert.IsFalse(form.Visible);
+            Assert.IsFalse(form.IsDisposed);
+            Assert.AreEqual("(&S)显示窗口", showMain.Text);
+        }
     }
 }

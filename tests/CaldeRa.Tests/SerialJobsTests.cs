@@ -229,5 +229,23 @@ namespace CaldeRa.Tests
             Assert.AreEqual(520, Volume(form));
             Assert.AreEqual(null, this.device.Next(1000));
         }
+
+        [Test]
+        public void QuitFadesOutClearsTheLedAndClosesThePort()
+        {
+            Form1 form = this.StartAndOpen();
+            SerialPort port = Get<SerialPort>(form, "serialPort1");
+            List<double> opacities = new List<double>();
+            Timer watch = new Timer();
+            watch.Interval = 20;
+            watch.Tick += delegate { opacities.Add(form.Opacity); };
+            watch.Start();
+            Get<Button>(form, "QuitApp").PerformClick();
+            watch.Dispose();
+            Assert.IsTrue(opacities.Exists(o => o > 0.0 && o < 0.9));
+            Assert.IsTrue(form.IsDisposed);
+            Assert.IsFalse(port.IsOpen);
+            Assert.IsTrue(this.device.WaitFor("addr 0 lum 0 ................", 2000));
+        }
     }
 }
