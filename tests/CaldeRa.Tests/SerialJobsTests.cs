@@ -181,28 +181,30 @@ namespace CaldeRa.Tests
         {
             Form1 form = this.StartAndOpen();
             this.device.Next(2000);
+            Get<NumericUpDown>(form, "Value_Step").Value = 9;
             this.Press(form, "right");
             this.Press(form, "right");
-            Assert.AreEqual(520, Volume(form));
-            Assert.IsTrue(this.device.WaitFor("addr 0 lum 31 ########........", 2000));
+            Assert.AreEqual(680, Volume(form));
+            Assert.IsTrue(this.device.WaitFor("addr 0 lum 31 ##########......", 2000));
             this.Press(form, "left");
-            Assert.AreEqual(510, Volume(form));
+            Assert.AreEqual(590, Volume(form));
+            Assert.IsTrue(this.device.WaitFor("addr 0 lum 31 #########.......", 2000));
             this.Press(form, "right 1");
-            Assert.AreEqual(510, Volume(form));
+            Assert.AreEqual(590, Volume(form));
             this.Press(form, "down");
             Assert.IsTrue(this.endpoint.Mute);
             Assert.IsTrue(this.device.WaitFor("addr 0 lum 0 ................", 2000));
             this.Press(form, "right");
-            Assert.AreEqual(510, Volume(form));
+            Assert.AreEqual(590, Volume(form));
             Assert.IsTrue(this.endpoint.Mute);
             Get<RadioButton>(form, "MuteMOD2").Checked = true;
             this.Press(form, "right");
-            Assert.AreEqual(520, Volume(form));
+            Assert.AreEqual(680, Volume(form));
             Assert.IsFalse(this.endpoint.Mute);
             this.Press(form, "down");
             this.Press(form, "down");
             Assert.IsFalse(this.endpoint.Mute);
-            Assert.IsTrue(this.device.WaitFor("addr 0 lum 31 ########........", 2000));
+            Assert.IsTrue(this.device.WaitFor("addr 0 lum 31 ##########......", 2000));
         }
 
         [Test]
