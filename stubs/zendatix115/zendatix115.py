@@ -54,7 +54,7 @@ def main():
             if sys.stdin in readable:
                 line = sys.stdin.readline()
                 if not line:
-                    inputs.remove(sys.stdin)
+                    break
                 elif line.split() and line.split()[0] in KEYS:
                     os.write(master, key_byte(line))
     finally:
