@@ -169,9 +169,14 @@ namespace CaldeRa.Tests
         public void StoredPortOpensAtStartWithAutoOpen()
         {
             RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\ZENDATIX\CaldeRa\");
-            key.SetValue("PortName", Device.Port);
+            key.SetValue("PortName", "/dev/ttyUSB7");
             key.SetValue("AutoOpenCOM", "True");
-            Form1 form = this.form1Tests.Start();
+            Form1 form = null;
+            Assert.IsNull(Form1Tests.ClickOkOn(() => form = this.form1Tests.Start()));
+            Assert.IsFalse(Get<SerialPort>(form, "serialPort1").IsOpen);
+            this.form1Tests.TearDown();
+            key.SetValue("PortName", Device.Port);
+            form = this.form1Tests.Start();
             Assert.IsTrue(Get<SerialPort>(form, "serialPort1").IsOpen);
             Assert.AreEqual("addr 0 lum 31 ########........", this.device.Next(2000));
         }

@@ -100,8 +100,8 @@ namespace CaldeRa
                         this.Dis_Volume();
                     }
                 }
+                this.Volum_Mute.Checked = this.GetMute();
             }
-            this.Volum_Mute.Checked = this.GetMute();
         }
 
         private void AutoHide_CheckedChanged(object sender, EventArgs e)
@@ -283,7 +283,7 @@ namespace CaldeRa
             }
             this.temp = (RegGetValue("PortName", "NULL")).ToString();
             this.PortList.Text = this.temp;
-            this.CurrentPortName = this.PortList.Text;
+            this.CurrentPortName = (this.CurrentPortName == "NULL" || this.PortList.Text == "") ? "NULL" : this.PortList.Text;
             if (this.PortList.Text == "")
             {
                 this.PortList.Text = this.PortList.Items[0].ToString();
