@@ -1,4 +1,4 @@
-APP = src/bravovio_SyleLia_talnenex_/CaldeRa/bin/Debug/CaldeRa.exe
+APP = src/CaldeRa/bin/Debug/CaldeRa.exe
 TESTS = tests/CaldeRa.Tests/bin/Debug/CaldeRa.Tests.dll
 PTYSHIM = $(CURDIR)/stubs/zendatix115/libptyshim.so
 
