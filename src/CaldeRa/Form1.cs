@@ -85,8 +85,7 @@ namespace CaldeRa
         {
             if (base.InvokeRequired)
             {
-                object[] args = new object[] { data };
-                base.Invoke(new AudioEndpointVolumeNotificationDelegate(this.AudioEndpointVolume_OnVolumeNotification), args);
+                base.Invoke(new AudioEndpointVolumeNotificationDelegate(this.AudioEndpointVolume_OnVolumeNotification), data);
             }
             else
             {
@@ -156,11 +155,11 @@ namespace CaldeRa
         private void Dis_Peak()
         {
             byte lum = 0x1f;
-            lum = (byte)(lum & Convert.ToByte((double)(30.0 * this.device.AudioMeterInformation.MasterPeakValue)));
+            lum = (byte)(lum & Convert.ToByte(30.0 * this.device.AudioMeterInformation.MasterPeakValue));
             lum = (byte)(lum | 1);
             ushort led_data = 0;
             ushort i = (ushort)(16.0 * this.device.AudioMeterInformation.MasterPeakValue);
-            for (ushort n = 0; n < i; n = (ushort)(n + 1))
+            for (ushort n = 0; n < i; n++)
             {
                 led_data = (ushort)(led_data | (0x8000 >> n));
             }
@@ -175,12 +174,12 @@ namespace CaldeRa
         private void Dis_PeakLR()
         {
             byte lum = 0x1f;
-            lum = (byte)(lum & Convert.ToByte((double)(30.0 * this.device.AudioMeterInformation.MasterPeakValue)));
+            lum = (byte)(lum & Convert.ToByte(30.0 * this.device.AudioMeterInformation.MasterPeakValue));
             lum = (byte)(lum | 1);
-            byte L_valume = (byte)((8.0 * this.LeftPeak.Value) / ((double)this.LeftPeak.Maximum));
+            byte L_valume = (byte)(8.0 * this.LeftPeak.Value / this.LeftPeak.Maximum);
             byte LED_DatH = 0;
             byte LED_DatL = 0;
-            for (byte i = 0; i < (L_valume + 1); i = (byte)(i + 1))
+            for (byte i = 0; i < (L_valume + 1); i++)
             {
                 LED_DatH = (byte)(LED_DatH | (0x80 >> i));
             }
@@ -188,7 +187,7 @@ namespace CaldeRa
             {
                 LED_DatL = (byte)(LED_DatL | 1);
             }
-            for (byte j = 0; j < L_valume; j = (byte)(j + 1))
+            for (byte j = 0; j < L_valume; j++)
             {
                 LED_DatL = (byte)(LED_DatL | (1 << j));
             }
@@ -201,10 +200,9 @@ namespace CaldeRa
 
         private void Dis_Volume()
         {
-            int temp = CurrentVolumeValue;
             ushort data = 0;
-            ushort i = (ushort)((16f * (float)temp) / (float)this.MaxVolume);
-            for (ushort j = 0; j < i; j = (ushort)(j + 1))
+            ushort i = (ushort)(16f * CurrentVolumeValue / this.MaxVolume);
+            for (ushort j = 0; j < i; j++)
             {
                 data = (ushort)(data | (0x8000 >> j));
             }
@@ -264,15 +262,14 @@ namespace CaldeRa
             this.AutoOpenCOM.Checked = bool.Parse((RegGetValue("AutoOpenCOM", "false")).ToString());
             this.LED_EN.Checked = bool.Parse((RegGetValue("LED", "true")).ToString());
             MuteMOD = int.Parse((RegGetValue("MuteMOD", "0")).ToString());
-            RadioButton[] rds = this.GetMuteMOD();
-            rds[MuteMOD].Checked = true;
+            this.GetMuteMOD()[MuteMOD].Checked = true;
             int i = 10;
             while (i >= 0)
             {
                 this.TargetDevAddr.Items.Add(i.ToString("X"));
                 i--;
             }
-            this.ZENDATIX115_DevAddr = Convert.ToByte((int)Convert.ToInt16((RegGetValue("TargetDevAddr", "0")).ToString(), 0x10));
+            this.ZENDATIX115_DevAddr = Convert.ToByte(Convert.ToInt16((RegGetValue("TargetDevAddr", "0")).ToString(), 0x10));
             this.TargetDevAddr.SelectedIndex = this.TargetDevAddr.Items.IndexOf(this.ZENDATIX115_DevAddr.ToString("X"));
             this.PortList.Items.Clear();
             this.PortList.Items.AddRange(System.IO.Ports.SerialPort.GetPortNames());
@@ -328,8 +325,7 @@ namespace CaldeRa
 
         private int getBit(byte DATA, int DN)
         {
-            byte b = 1;
-            return (((DATA >> DN) & b) <= 0) ? 0 : 1;
+            return (((DATA >> DN) & 1) <= 0) ? 0 : 1;
         }
 
         private void GetVolume()
@@ -1039,7 +1035,7 @@ namespace CaldeRa
             }
             catch (Exception e)
             {
-                MessageBox.Show(e.Message.ToString(), "提示", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(e.Message, "提示", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return default_value;
             }
         }
@@ -1054,7 +1050,7 @@ namespace CaldeRa
             }
             catch (Exception e)
             {
-                MessageBox.Show(e.Message.ToString(), this.Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(e.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }
 
@@ -1103,10 +1099,9 @@ namespace CaldeRa
             RegistryKey MySubKey = newKey.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
             try
             {
-                string addr = Application.ExecutablePath;
                 if (isadd)
                 {
-                    MySubKey.SetValue("CaldeRa", addr);
+                    MySubKey.SetValue("CaldeRa", Application.ExecutablePath);
                 }
                 else
                 {
@@ -1116,7 +1111,7 @@ namespace CaldeRa
             }
             catch (Exception e)
             {
-                MessageBox.Show(e.Message.ToString(), this.Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(e.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }
 
@@ -1150,7 +1145,7 @@ namespace CaldeRa
             {
                 iVolume = 0;
             }
-            this.device.AudioEndpointVolume.MasterVolumeLevelScalar = ((float)iVolume) / ((float)this.MaxVolume);
+            this.device.AudioEndpointVolume.MasterVolumeLevelScalar = (float)iVolume / this.MaxVolume;
         }
 
         private void MuteMOD_CheckedChanged(object sender, EventArgs e)
@@ -1267,7 +1262,7 @@ namespace CaldeRa
                 return;
             }
             this.RegSetValue("TargetDevAddr", this.TargetDevAddr.Text);
-            this.ZENDATIX115_DevAddr = Convert.ToByte((int)Convert.ToInt16(this.TargetDevAddr.Text, 0x10));
+            this.ZENDATIX115_DevAddr = Convert.ToByte(Convert.ToInt16(this.TargetDevAddr.Text, 0x10));
         }
 
         private void Value_Step_ValueChanged(object sender, EventArgs e)
