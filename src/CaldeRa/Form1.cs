@@ -27,7 +27,7 @@ namespace CaldeRa
         private GroupBox Options;
         private GroupBox Value;
         private GroupBox VolumConctrl;
-        private int MaxVolume = 0x3e8;
+        private int MaxVolume = 1000;
         private CheckBox OpacityFallow;
         private CheckBox LED_EN;
         private bool Listening;
@@ -269,7 +269,7 @@ namespace CaldeRa
                 this.TargetDevAddr.Items.Add(i.ToString("X"));
                 i--;
             }
-            this.ZENDATIX115_DevAddr = Convert.ToByte(Convert.ToInt16((RegGetValue("TargetDevAddr", "0")).ToString(), 0x10));
+            this.ZENDATIX115_DevAddr = Convert.ToByte(Convert.ToInt16((RegGetValue("TargetDevAddr", "0")).ToString(), 16));
             this.TargetDevAddr.SelectedIndex = this.TargetDevAddr.Items.IndexOf(this.ZENDATIX115_DevAddr.ToString("X"));
             this.PortList.Items.Clear();
             this.PortList.Items.AddRange(System.IO.Ports.SerialPort.GetPortNames());
@@ -936,7 +936,7 @@ namespace CaldeRa
                 {
 
                     this.serialPort1.PortName = this.PortList.Text;
-                    this.serialPort1.BaudRate = 0x12c0;
+                    this.serialPort1.BaudRate = 4800;
                     this.RegSetValue("PortName", this.PortList.Text);
                     this.serialPort1.Open();
                 }
@@ -1073,7 +1073,7 @@ namespace CaldeRa
             {
                 LED_DatL = 0;
             }
-            data[0] = 163;
+            data[0] = 0xa3;
             data[1] = Luminance;
             data[2] = LED_DatH;
             data[3] = LED_DatL;
@@ -1231,7 +1231,7 @@ namespace CaldeRa
                 base.Opacity += 0.015;
                 if (base.Opacity == 1.0)
                 {
-                    this.timer2.Interval = 0xbb8;
+                    this.timer2.Interval = 3000;
                 }
             }
             else
@@ -1251,18 +1251,18 @@ namespace CaldeRa
 
         private void TargetDevAddr_SelectedItemChanged(object sender, EventArgs e)
         {
-            if (Convert.ToInt16(this.TargetDevAddr.Text, 0x10) > 10)
+            if (Convert.ToInt16(this.TargetDevAddr.Text, 16) > 10)
             {
                 TargetDevAddr.Text = RegGetValue("TargetDevAddr", "0").ToString();
                 return;
             }
-            else if(Convert.ToInt16(this.TargetDevAddr.Text, 0x10) < 0)
+            else if(Convert.ToInt16(this.TargetDevAddr.Text, 16) < 0)
             {
                 TargetDevAddr.Text = RegGetValue("TargetDevAddr", "0").ToString();
                 return;
             }
             this.RegSetValue("TargetDevAddr", this.TargetDevAddr.Text);
-            this.ZENDATIX115_DevAddr = Convert.ToByte(Convert.ToInt16(this.TargetDevAddr.Text, 0x10));
+            this.ZENDATIX115_DevAddr = Convert.ToByte(Convert.ToInt16(this.TargetDevAddr.Text, 16));
         }
 
         private void Value_Step_ValueChanged(object sender, EventArgs e)
