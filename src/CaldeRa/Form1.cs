@@ -67,8 +67,8 @@ namespace CaldeRa
         private DomainUpDown TargetDevAddr;
         private System.Windows.Forms.Timer timer2;
         private Panel User;
-        [DllImport("user32", EntryPoint = "SetForegroundWindow")]
-        public static extern bool SetFocus(IntPtr hWnd);
+        [DllImport("user32")]
+        public static extern bool SetForegroundWindow(IntPtr hWnd);
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
         public static extern IntPtr GetForegroundWindow();
 
@@ -1040,13 +1040,13 @@ namespace CaldeRa
             }
         }
 
-        private void RegSetValue(string key, string default_value)
+        private void RegSetValue(string key, string value)
         {
             RegistryKey RK = Registry.LocalMachine;
             RegistryKey MySubKey = RK.CreateSubKey(treePath);
             try
             {
-                MySubKey.SetValue(key, default_value);
+                MySubKey.SetValue(key, value);
             }
             catch (Exception e)
             {
@@ -1121,7 +1121,7 @@ namespace CaldeRa
             if (show)
             {
                 Show();
-                Form1.SetFocus(this.han);
+                Form1.SetForegroundWindow(this.han);
             }
             else
             {
