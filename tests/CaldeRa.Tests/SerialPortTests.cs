@@ -75,7 +75,7 @@ namespace CaldeRa.Tests
     }
 
     [TestFixture]
-    public class SerialJobsTests
+    public class SerialPortTests
     {
         private Form1Tests form1Tests = new Form1Tests();
         private Device device;
